@@ -117,4 +117,10 @@ namespace CircuitCreator
             return c;
         }
     }
+
+    /// <summary>Sorte de bouée, dans l'ordre de CircuitData.KindNames.</summary>
+    public enum GateKind { BoueeJaune = 0, BoueeRouge = 1, Porte = 2 }
+
+    /// <summary>Sorte d'obstacle, dans l'ordre de CircuitData.ObstacleNames.</summary>
+    public enum ObstacleKind { Rampe, Ponton, Tronc, GrosseBouee, LigneBouees, Barge }
 }

@@ -188,7 +188,7 @@ namespace CircuitCreator
             // on a half-built course.
             root.SetActive(false);
             Course course = root.AddComponent<Course>();
-            course.courseType = data.IsLoop ? Course.CourseType.MultiLaps : Course.CourseType.PointToPoint;
+            course.courseType = data.IsLoop ? Course.CourseType.Loop : Course.CourseType.PointToPoint;
             course.leaderBoardName = string.Empty;   // no leaderboard for our circuits
 
             var buoys = new List<Buoy>();

@@ -33,4 +33,11 @@ namespace CircuitCreator
             };
         }
     }
+
+    /// <summary>Une pose du fantôme : position (relative à l'origine) et angles en degrés.</summary>
+    public struct GhostSample
+    {
+        public Vector3 p;
+        public float yaw, pitch, roll;
+    }
 }

@@ -233,7 +233,7 @@ namespace CircuitCreator
                 }
                 // Only Sprint courses draw a fainter closing segment from the last buoy back to
                 // the first.
-                bool longParcours = c.courseType == Course.CourseType.Sprint;
+                bool longParcours = c.courseType == Course.CourseType.Loop;
 
                 for (int i = 0; i < pts.Count - 1; i++)
                     Theme.Line(scr(pts[i]), scr(pts[i + 1]), new Color(1, 1, 1, 0.55f), 2f);
@@ -286,7 +286,7 @@ namespace CircuitCreator
                 case CourseTimer.RaceState.NotStarted:
                     etat = "Passe la bouée 1 pour démarrer";
                     break;
-                case CourseTimer.RaceState.Done:
+                case CourseTimer.RaceState.Finished:
                     etat = "Terminé !  Total " + Theme.FormatTime((float)t.timerRace);
                     break;
                 default:

@@ -225,4 +225,12 @@ namespace CircuitCreator
             try { InputRemap.ApplyKeyboardDriving(ref __result); } catch (Exception e) { Plugin.Log.LogError(e); }
         }
     }
+
+    /// <summary>Actions réaffectables ; leurs noms sont les clés de la section [Touches].</summary>
+    public enum KeyAction
+    {
+        Accelerer, Ralentir, Gauche, Droite, TrimHaut, TrimBas,
+        ReinitBateau, CamEmbarquee, CamPoursuite, CamFixe, CamMobile, FlechesAide, RecentrerVR, Aide, LignesForces,
+        Carte, BoueeIci, Recommencer, MasquerHud
+    }
 }

@@ -316,7 +316,7 @@ namespace CircuitCreator
             Theme.Line(d, e, col, th);
             Theme.Line(e, a, col, th);
             // sens de descente pour les rampes
-            if (kind == ObstacleKind.RampeDouce)
+            if (kind == ObstacleKind.Rampe)
             {
                 Theme.Line(c - axis * halfD * 0.6f, c + axis * halfD * 0.9f, col, 2f);
             }

@@ -561,9 +561,9 @@ namespace CircuitCreator
             else
             {
                 // The lake is compared with the enum name; any other value launches Lotus Island.
-                var mode = s.lake == ActiveScene.DriveItGlenCanyon.ToString() ? ActiveScene.DriveItGlenCanyon : ActiveScene.DriveItLotusIsland;
-                LocationAndCourseAbstract.courseMode = CourseMode.FreeRoamOnly;
-                if (mode == ActiveScene.DriveItGlenCanyon) LocationAndCourseAbstract.glenFreeStartIndex = 0;
+                var mode = s.lake == ActiveScene.GlenCanyon.ToString() ? ActiveScene.GlenCanyon : ActiveScene.LotusLake;
+                LocationAndCourseAbstract.courseMode = CourseMode.FreeRide;
+                if (mode == ActiveScene.GlenCanyon) LocationAndCourseAbstract.glenFreeStartIndex = 0;
                 else LocationAndCourseAbstract.lotusFreeStartIndex = 0;
                 mp.LaunchScene(mode, circuit, false);
             }
@@ -1025,6 +1025,49 @@ namespace CircuitCreator
         public static int Ping(NetPlayer p)
         {
             return p.hasOffset ? 0 : -1;
+        }
+    }
+
+    /// <summary>Une position reçue d'un autre joueur, datée à son horloge.</summary>
+    public struct Snap
+    {
+        public float t;
+        public Vector3 p;
+        public Quaternion q;
+        public float speed;
+    }
+
+    /// <summary>Un autre membre du salon, et son bateau quand il roule avec nous.</summary>
+    public class NetPlayer
+    {
+        public ulong id;
+        public string name = "";
+        public int color;
+        public int session;
+        public GameObject go;
+        public Rigidbody rb;
+        public readonly List<Snap> snaps = new List<Snap>();
+        public float lastHeard, clockOffset;
+        public bool hasOffset, ready, finished;
+        public float finishTime = -1f, progress = -9999f;
+        public Color Col { get { return Net.Colors[Mathf.Clamp(color, 0, Net.Colors.Length - 1)]; } }
+    }
+
+    /// <summary>Ce que l'hôte lance pour tout le salon : lieu, mode (0 balade, 1 course), circuit et tours.</summary>
+    public class NetSetup
+    {
+        public int session, mode, laps;
+        public string lake;
+        public WorldPlace place;
+        public CircuitData circuit;
+
+        public string SceneId
+        {
+            get { return place != null ? place.Id : MainMenu.LakeScene(lake == ActiveScene.GlenCanyon.ToString() ? ActiveScene.GlenCanyon : ActiveScene.LotusLake); }
+        }
+        public string PlaceName
+        {
+            get { return place != null ? place.name : Theme.LakeName(SceneId); }
         }
     }
 }

@@ -184,7 +184,7 @@ namespace CircuitCreator
             GUILayout.Label("PAUSE", Theme.Kicker);
             string ctx = Plugin.PlaceName + "  ·  ";
             if (CourseBuilder.IsActive) ctx += "Circuit « " + CourseBuilder.Active.name + " »";
-            else if (LocationAndCourseAbstract.courseMode == CourseMode.Official) ctx += "Course officielle";
+            else if (LocationAndCourseAbstract.courseMode == CourseMode.Course) ctx += "Course officielle";
             else ctx += "Balade libre";
             // The player count adds one for the local player.
             if (Net.InLobby) ctx += "  ·  en ligne (" + (Net.Players.Count + 1) + ")";

@@ -120,7 +120,7 @@ namespace CircuitCreator
             InputRemap.Bind(Config);
             // A failed patch is logged rather than thrown, so settings, input and scene hooks
             // below still get registered.
-            try { Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, GUID); }
+            try { new Harmony(GUID).PatchAll(typeof(Plugin).Assembly); }
             catch (Exception e) { Log.LogError("Harmony : " + e); }
             Settings.ApplyDisplay();
             // Both this event and the per-frame name check in Update can see a scene change; the
@@ -392,7 +392,7 @@ namespace CircuitCreator
 
                     // Lac officiel sans circuit perso d'abord servi : course IA officielle.
                     if (pendingCircuit == null && !worldPending
-                        && LocationAndCourseAbstract.courseMode == CourseMode.Competition && Settings.BotsInOfficial.Value)
+                        && LocationAndCourseAbstract.courseMode == CourseMode.Course && Settings.BotsInOfficial.Value)
                         officialRaceAt = now + 1.2f;
 
                     // La vraie carte du monde sert aussi dans les ports : on construit son

@@ -164,7 +164,7 @@ namespace CircuitCreator
                 Vector3 g = GatePoint(b) - off;
                 pts.Add(new Vector2(g.x, g.z));
             }
-            bool closed = course.courseType == Course.CourseType.race;
+            bool closed = course.courseType == Course.CourseType.Loop;
             Path = RacePath.Build(pts, closed);
             if (Path == null) return;
 
@@ -204,7 +204,7 @@ namespace CircuitCreator
                 Vector3 g = GatePoint(bu) - off;
                 pts.Add(new Vector2(g.x, g.z));
             }
-            bool closed = course.courseType == Course.CourseType.race;
+            bool closed = course.courseType == Course.CourseType.Loop;
             Path = RacePath.Build(pts, closed);
             if (Path == null) return;
 
@@ -394,7 +394,7 @@ namespace CircuitCreator
             CourseTimer timer = RaceCourse.courseTimer;
             if (player != null)
             {
-                if (timer == null || timer.raceState == CourseTimer.RaceState.notStarted)
+                if (timer == null || timer.raceState == CourseTimer.RaceState.NotStarted)
                 {
                     // Before the timer starts, progress is minus the straight-line distance to the
                     // first gate. The player therefore ranks behind anyone closer to the line.
@@ -424,7 +424,7 @@ namespace CircuitCreator
                 // Finish is recorded once. In online races the local clock is used, so every racer
                 // shares the same time base; otherwise the game's own race timer is used. Progress
                 // is then pushed past the total so the player outranks unfinished racers.
-                if (timer != null && timer.raceState == CourseTimer.RaceState.finished && PlayerFinishTime < 0f)
+                if (timer != null && timer.raceState == CourseTimer.RaceState.Finished && PlayerFinishTime < 0f)
                 {
                     PlayerFinishTime = Multi ? clock : (float)timer.timerRace;
                     PlayerProgress = Path.Length * Laps + 1f;

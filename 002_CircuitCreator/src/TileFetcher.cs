@@ -255,4 +255,6 @@ namespace CircuitCreator
             foreach (var r in keep) queue.Enqueue(r);
         }
     }
+
+    public enum TileLayer { Elevation, Imagery }
 }
