@@ -17,8 +17,8 @@ namespace WakeTests
         {
             Dir = Path.Combine(Path.GetTempPath(), "wake-game-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(Dir);
-            string from = Path.GetDirectoryName(typeof(GameRun).Assembly.Location);
-            foreach (string f in new[] { "DIDIBoats.exe", "Newtonsoft.Json.dll", "steam_appid.txt" })
+            string from = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (string f in new[] { "DIDIBoats.exe", "Newtonsoft.Json.dll" })
                 if (File.Exists(Path.Combine(from, f))) File.Copy(Path.Combine(from, f), Path.Combine(Dir, f));
             if (install) WakeSetup.Core.Install(Dir, (p, s) => { });
         }
@@ -28,7 +28,7 @@ namespace WakeTests
         /// <summary>Runs the game with these commands on its standard input; returns what it printed.</summary>
         public string Play(string commands, string args = "", int timeoutSec = 120)
         {
-            var psi = new ProcessStartInfo("mono", "DIDIBoats.exe " + args)
+            var psi = new ProcessStartInfo("mono", "DIDIBoats.exe --fast 1 " + args)
             {
                 WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardInput = true,
                 RedirectStandardOutput = true, RedirectStandardError = true,
