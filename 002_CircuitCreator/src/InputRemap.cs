@@ -122,6 +122,8 @@ namespace CircuitCreator
             // call run.
             to = key;                               // sans changement si le Bypass le signale
             if (Bypass) return false;
+            // Escape cancels a key capture in Réglages: the game mustn't also take it (it would close the pause).
+            if (key == KeyCode.Escape && SettingsUI.IsListening) { to = KeyCode.None; return true; }
             return remap.TryGetValue(key, out to);  // touche d'origine → touche choisie
         }
 

@@ -29,7 +29,9 @@ namespace CircuitCreator
         /// Lets callers tell that a key is being captured, so the same key press is not handled
         /// twice.
         /// </summary>
-        public static bool IsListening => listening != null;
+        public static bool IsListening => listening != null && Time.frameCount - drawnFrame <= 1;
+        // Frame of the last draw: a capture left pending behind a closed Réglages doesn't count.
+        static int drawnFrame = -9;
 
         static readonly string[] Tabs = { "Affichage", "Son", "Ambiance", "Jeu", "Commandes", "Course & en ligne", "HUD" };
 
@@ -39,6 +41,7 @@ namespace CircuitCreator
         /// </summary>
         public static void Draw(Rect area, bool fromPause)
         {
+            drawnFrame = Time.frameCount;
             GUILayout.BeginArea(area);
             GUILayout.BeginHorizontal();
             GUILayout.BeginVertical();

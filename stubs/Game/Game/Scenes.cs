@@ -74,6 +74,14 @@ internal static class GameScenes
         Light l = go.AddComponent<Light>();
         l.type = LightType.Directional;
         l.intensity = 1f;
+        // A Unity scene carries its own lighting settings: loading it sets them back to the scene's.
+        RenderSettings.sun = l;
+        RenderSettings.ambientLight = new Color(0.5f, 0.5f, 0.5f);
+        RenderSettings.ambientIntensity = 1f;
+        RenderSettings.fog = false;
+        RenderSettings.fogMode = FogMode.ExponentialSquared;
+        RenderSettings.fogDensity = 0.01f;
+        RenderSettings.fogColor = Color.gray;
     }
 
     static GameObject Canvas(string name, string caption)
