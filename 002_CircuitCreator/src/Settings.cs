@@ -40,6 +40,7 @@ namespace CircuitCreator {
     public static ConfigEntry<bool> NetCollisions;
     public static ConfigEntry<bool> NetPublic;
     public static ConfigEntry<int> NetColor;
+    public static ConfigEntry<string> PlaceSearch;
 
     // Ambiance / vue
     public static readonly string[] TimeNames = new string[] { "Jeu (d'origine)", "Matin", "Midi", "Coucher de soleil", "Nuit" };
@@ -95,6 +96,7 @@ namespace CircuitCreator {
       NetColor = c.Bind("Multijoueur", "Couleur", 0, "Couleur de mon bateau vu par les autres joueurs (0 à 7).");
       NetCollisions = c.Bind("Multijoueur", "Collisions", true, "Les bateaux des autres joueurs sont solides.");
       NetPublic = c.Bind("Multijoueur", "SalonPublic", false, "Créer des salons publics (sinon : amis Steam seulement).");
+      PlaceSearch = c.Bind("Monde", "RechercheLieux", "", "Adresse du service de recherche de lieux par nom (réponse JSON : display_name, lat, lon). Vide : recherche désactivée.");
     }
 
     /// <summary>Réinitialise tous les réglages aux valeurs par défaut (et applique l'affichage / le volume).</summary>

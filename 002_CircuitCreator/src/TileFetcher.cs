@@ -104,8 +104,8 @@ namespace CircuitCreator
         public static void ClearQueue()
         {
             // Active downloads are kept and still call back; only queued requests are forgotten,
-            // along with their callbacks.
-            foreach (var r in queue) byKey.Remove(r.key);
+            // along with their callbacks, so a forgotten display tile may be asked for again.
+            foreach (var r in queue) { byKey.Remove(r.key); texLoading.Remove(r.key); }
             queue.Clear();
         }
 

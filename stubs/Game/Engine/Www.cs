@@ -14,6 +14,10 @@ namespace UnityEngine
         byte[] data;
         string err;
 
+        // Mono's HttpWebRequest blocks pool threads while it resolves and connects: with the pool's few
+        // threads, parallel requests (map tiles) would hold up every other request for seconds.
+        static WWW() { ThreadPool.SetMinThreads(64, 64); }
+
         public WWW(string url) : this(url, null, null) { }
 
         // postData is not sent: the callers only fetch.
