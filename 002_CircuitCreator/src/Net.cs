@@ -467,11 +467,11 @@ namespace CircuitCreator
             var data = Pack(w => WriteSetup(w, s));
             SendAll(data, data.Length, true);
             Steamworks.SteamMatchmaking.SetLobbyData(Lobby, "place", s.PlaceName + (s.mode == 1 ? " · course « " + s.circuit.name + " »" : " · balade"));
-            readyIds.Clear();
-            setupSentAt = Time.realtimeSinceStartup;
             // The host applies its own setup locally after broadcasting it, taking the same path
             // as the other members.
             Apply(s);
+            readyIds.Clear();
+            setupSentAt = Time.realtimeSinceStartup;
         }
 
         static void WriteSetup(BinaryWriter w, NetSetup s)
