@@ -61,6 +61,8 @@ namespace WakeTests
         {
             using (var g = Lake())
             {
+                Directory.CreateDirectory(Dir(g));
+                File.WriteAllText(Path.Combine(Dir(g), "Circuit 2.ghost"), "");   // a deleted circuit takes its ghost along
                 // The boat waits at (0,-400); the map shows x,z = -1000..1000 in 1022 px from (14,14).
                 string log = g.Play(Go + "press F6\nframes 2\necho =f6\nstate\npress F7\nframes 2\n"
                     + "click @525,678\nclick @700,576\ndrag 700,576 525,474\nclick @525,678\nshiftclick @600,630\necho =insert\nscreen\n"
@@ -78,6 +80,7 @@ namespace WakeTests
                 Assert.Contains("] Anse", At(log, "open"));
                 Assert.DoesNotContain("] Circuit 2\n", At(log, "open"));
                 Assert.False(File.Exists(Path.Combine(Dir(g), "Circuit 2.json")));
+                Assert.False(File.Exists(Path.Combine(Dir(g), "Circuit 2.ghost")));
 
                 CircuitData c = JsonUtility.FromJson<CircuitData>(File.ReadAllText(Path.Combine(Dir(g), "Anse.json")));
                 Assert.Equal(1, c.type);

@@ -773,6 +773,7 @@ namespace CircuitCreator
                     if (GUILayout.Button("Sûr ?", Theme.Danger, GUILayout.Width(60f)))
                     {
                         CircuitStorage.Delete(Plugin.SceneName, name);
+                        Ghosts.DeleteAll(Plugin.SceneName, name);
                         confirmDelete = null;
                         RefreshSaved();
                     }
