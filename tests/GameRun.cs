@@ -25,6 +25,17 @@ namespace WakeTests
 
         public string Path2(params string[] parts) { return Path.Combine(Dir, Path.Combine(parts)); }
 
+        /// <summary>WAKE's settings file in this game folder.</summary>
+        public string Cfg { get { return Path2("BepInEx", "config", "fr.quarenix.draledor.circuitcreator.cfg"); } }
+        public string ReadCfg() { return File.ReadAllText(Cfg); }
+
+        /// <summary>Settings written before the first start: the controller screen skipped, then these lines.</summary>
+        public GameRun StraightToGarage(string more = "")
+        {
+            File.WriteAllText(Cfg, "[Commandes]\nPasserEcranManette = true\n" + more);
+            return this;
+        }
+
         /// <summary>Runs the game with these commands on its standard input; returns what it printed.</summary>
         public string Play(string commands, string args = "", int timeoutSec = 120)
         {

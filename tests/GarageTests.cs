@@ -11,39 +11,35 @@ namespace WakeTests
     [Collection("WAKE game")]
     public class GarageTests
     {
-        const string Cfg = "fr.quarenix.draledor.circuitcreator.cfg";
         const string Loop = "{\"name\":\"Baie\",\"type\":0,\"laps\":2,\"gates\":[{\"x\":0,\"y\":-300},{\"x\":100,\"y\":-200},{\"x\":0,\"y\":-100},{\"x\":-100,\"y\":-200}]}";
 
         // A game folder whose settings skip the controller screen, with circuits written as WAKE saves them.
         static GameRun Garage(params string[] lotusCircuits)
         {
-            var g = new GameRun();
+            var g = new GameRun().StraightToGarage();
             string dir = g.Path2("BepInEx", "config", "CircuitCreator", "DriveItLotusLake");
             Directory.CreateDirectory(dir);
-            File.WriteAllText(g.Path2("BepInEx", "config", Cfg), "[Commandes]\nPasserEcranManette = true\n");
             for (int i = 0; i < lotusCircuits.Length; i += 2) File.WriteAllText(Path.Combine(dir, lotusCircuits[i]), lotusCircuits[i + 1]);
             return g;
         }
-
-        static string ReadCfg(GameRun g) { return File.ReadAllText(g.Path2("BepInEx", "config", Cfg)); }
 
         [Fact]
         public void W2_ControllerScreenConfigureKeyboardAndSkip()
         {
             using (var g = new GameRun())
             {
-                File.WriteAllText(g.Path2("BepInEx", "config", Cfg), "[Commandes]\nPilotageClavier = false\n");
+                File.WriteAllText(g.Cfg, "[Commandes]\nPilotageClavier = false\n");
                 string log = g.Play("frames 2\nwait 0.5\nclick Configurer\nframes 2\nscreen\nclick Terminer\nwait 2\nstate");
                 Assert.Contains("] Terminer", log);
                 Assert.Contains("scene=HullDesignerVeeBottomOutboard", log);
-                Assert.Contains("PilotageClavier = false", ReadCfg(g));
+                Assert.Contains("PilotageClavier = false", g.ReadCfg());
 
                 // The switch is the text-less button drawn just after its label.
                 log = g.Play("frames 2\nwait 0.5\nclick @496,742\nclick Continuer au clavier\nframes 1\nscreen\nwait 2\nstate");
                 Assert.Contains("] Préparation du garage…", log);
                 Assert.Contains("scene=HullDesignerVeeBottomOutboard", log);
-                Assert.Contains("PilotageClavier = true", ReadCfg(g));
-                Assert.Contains("PasserEcranManette = true", ReadCfg(g));
+                Assert.Contains("PilotageClavier = true", g.ReadCfg());
+                Assert.Contains("PasserEcranManette = true", g.ReadCfg());
 
                 log = g.Play("wait 2\nstate\nscreen");
                 Assert.DoesNotContain("Prêt à piloter ?", log);
@@ -80,7 +76,7 @@ namespace WakeTests
                 Assert.Contains("course=Course Canyon Loop state=NotStarted lap=0/4", log);
                 Assert.Contains("scene=DriveItLotusLake\nboat=300.00,0.00,0.00 yaw=270.00", log.Replace("\r", ""));
                 Assert.Contains("course=CircuitCreator_Course state=NotStarted lap=0/2", log);
-                Assert.Contains("Niveau = 2", ReadCfg(g));
+                Assert.Contains("Niveau = 2", g.ReadCfg());
             }
         }
 

@@ -16,10 +16,7 @@ namespace WakeTests
         // Keyboard driving with no bots, straight to the garage's menu (free ride on Lotus Lake by default).
         static GameRun Lake()
         {
-            var g = new GameRun();
-            File.WriteAllText(g.Path2("BepInEx", "config", "fr.quarenix.draledor.circuitcreator.cfg"),
-                "[Commandes]\nPasserEcranManette = true\n[CourseIA]\nNombreAdversaires = 0\n");
-            return g;
+            return new GameRun().StraightToGarage("[CourseIA]\nNombreAdversaires = 0\n");
         }
 
         static string Dir(GameRun g) { return g.Path2("BepInEx", "config", "CircuitCreator", "DriveItLotusLake"); }

@@ -16,12 +16,12 @@ namespace WakeTests
                 Assert.Contains("WAKE 1.1.0 (Northwind Games) chargé.", log);
                 Assert.DoesNotContain("Harmony :", log);
                 Assert.Contains("Prêt à piloter ?", log);
-                string cfg = File.ReadAllText(g.Path2("BepInEx", "config", "fr.quarenix.draledor.circuitcreator.cfg"));
+                string cfg = File.ReadAllText(g.Cfg);
                 foreach (string key in new[] { "[Interface]", "[HUD]", "[CourseIA]", "[Ambiance]", "[Commandes]", "[Touches]", "PasserEcranManette = false", "Accelerer = Z", "MasquerHud = H" })
                     Assert.Contains(key, cfg);
 
                 // Changed by hand while the game is closed, the setting is read at the next start.
-                File.WriteAllText(g.Path2("BepInEx", "config", "fr.quarenix.draledor.circuitcreator.cfg"), cfg.Replace("PasserEcranManette = false", "PasserEcranManette = true"));
+                File.WriteAllText(g.Cfg, cfg.Replace("PasserEcranManette = false", "PasserEcranManette = true"));
                 log = g.Play("wait 3\nstate\nscreen");
                 Assert.DoesNotContain("Prêt à piloter ?", log);
                 Assert.Contains("scene=HullDesigner", log);

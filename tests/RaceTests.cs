@@ -12,7 +12,6 @@ namespace WakeTests
     [Collection("WAKE game")]
     public class RaceTests
     {
-        const string Cfg = "fr.quarenix.draledor.circuitcreator.cfg";
         // A straight point to point northwards from Lotus Lake's middle: a held throttle finishes it.
         const string Sprint = "{\"name\":\"Sprint\",\"scene\":\"DriveItLotusLake\",\"type\":1,\"laps\":1,\"gates\":[{\"x\":0,\"y\":-300},{\"x\":0,\"y\":-200},{\"x\":0,\"y\":-100}]}";
         const string Go = "frames 2\nwait 3\nclick Mon circuit\nframes 2\n";
@@ -21,11 +20,10 @@ namespace WakeTests
 
         static GameRun Lake(string cfg = "")
         {
-            var g = new GameRun();
+            var g = new GameRun().StraightToGarage(cfg);
             string dir = g.Path2("BepInEx", "config", "CircuitCreator", "DriveItLotusLake");
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "Sprint.json"), Sprint);
-            File.WriteAllText(g.Path2("BepInEx", "config", Cfg), "[Commandes]\nPasserEcranManette = true\n" + cfg);
             return g;
         }
 
@@ -70,7 +68,7 @@ namespace WakeTests
                 Assert.Contains("] Course officielle — Lotus Lake", log);
 
                 log = g.Play("frames 2\nwait 3\nclick Réglages\nframes 2\nclick Course & en ligne\nframes 2\nclick @1250,500\nclick Piloter\nframes 2\nclick Course officielle\nframes 2\nclick C'EST PARTI !\nwait 6\nstate\nscreen");
-                Assert.Contains("BotsCoursesOfficielles = false", File.ReadAllText(g.Path2("BepInEx", "config", Cfg)));
+                Assert.Contains("BotsCoursesOfficielles = false", g.ReadCfg());
                 Assert.Contains("course=Course Lotus Loop state=NotStarted", log);
                 Assert.DoesNotContain("Course IA", log);
                 Assert.DoesNotContain(Place, log);
@@ -107,7 +105,7 @@ namespace WakeTests
                 Assert.Contains("] MPH", p[3]);                             // Réglages › Jeu: not metric
                 foreach (string gone in new[] { "] MPH", "tr/min", "] N ↑", Place, "] Sprint   |" }) Assert.DoesNotContain(gone, p[4]);
                 Assert.Equal(3, Regex.Matches(p[4], Tag + @"\d\. ").Count);
-                string cfg = File.ReadAllText(g.Path2("BepInEx", "config", Cfg));
+                string cfg = g.ReadCfg();
                 foreach (string k in new[] { "Compteur", "MiniCarte", "Classement", "BandeauCircuit" }) Assert.Contains(k + " = false", cfg);
             }
         }

@@ -13,17 +13,6 @@ namespace WakeTests
     [Collection("WAKE game")]
     public class SettingsTests
     {
-        const string Cfg = "fr.quarenix.draledor.circuitcreator.cfg";
-
-        static GameRun Game(string cfg = "")
-        {
-            var g = new GameRun();
-            File.WriteAllText(g.Path2("BepInEx", "config", Cfg), "[Commandes]\nPasserEcranManette = true\n" + cfg);
-            return g;
-        }
-
-        static string ReadCfg(GameRun g) { return File.ReadAllText(g.Path2("BepInEx", "config", Cfg)); }
-
         static string[] States(string log) { return log.Split('\n').Where(l => l.StartsWith("boat=")).ToArray(); }
 
         static Vector3 Boat(string state)
@@ -37,7 +26,7 @@ namespace WakeTests
         [Fact]
         public void W9_EachTabChangesItsSettingKeysRebindAndResetAllRestores()
         {
-            using (var g = Game())
+            using (var g = new GameRun().StraightToGarage())
             {
                 string log = g.Play("frames 2\nwait 2\nclick Réglages\nframes 2\nclick 60\nframes 2\nclick Son\nframes 2\nclick @700,241\nframes 2"
                     + "\nclick Ambiance\nframes 2\nclick Nuit\nframes 2\nclick Jeu\nframes 2\nclick @1250,636\nframes 2"
@@ -46,7 +35,7 @@ namespace WakeTests
                     + "\nclick Course & en ligne\nframes 2\nclick 5\nframes 2\nclick HUD\nframes 2\nclick @1250,276\nframes 2\nstate");
                 Assert.Contains("] aussi : Caméra embarquée", log);
                 Assert.Contains("fps:60", View(States(log).Last()));
-                string cfg = ReadCfg(g);
+                string cfg = g.ReadCfg();
                 foreach (string s in new[] { "LimiteFPS = 2", "Heure = 4", "RelanceAuto = false", "ReinitBateau = K", "CamEmbarquee = F2",
                     "CamPoursuite = F3", "NombreAdversaires = 5", "MiniCarte = false" })
                     Assert.Contains(s, cfg);
@@ -55,7 +44,7 @@ namespace WakeTests
                 log = g.Play("frames 2\nwait 2\nclick Réglages\nframes 2\nclick Tout réinitialiser\nframes 2\nclick Confirmer la réinitialisation\nframes 2\nscreen\nstate");
                 Assert.Contains("Réglages remis par défaut.", log);
                 Assert.Contains("fps:-1,vsync:1", View(States(log).Last()));
-                cfg = ReadCfg(g);
+                cfg = g.ReadCfg();
                 foreach (string s in new[] { "LimiteFPS = 0", "Heure = 0", "RelanceAuto = true", "ReinitBateau = Space", "NombreAdversaires = 3", "MiniCarte = true", "VolumeGeneral = 1\n" })
                     Assert.Contains(s, cfg);
             }
@@ -64,7 +53,7 @@ namespace WakeTests
         [Fact]
         public void W17_ReboundGameKeyAnswersOnItsNewKeyDisplacedKeyIsSilentKeyboardDrives()
         {
-            using (var g = Game("[Touches]\nReinitBateau = K\nCamEmbarquee = F9\n"))
+            using (var g = new GameRun().StraightToGarage("[Touches]\nReinitBateau = K\nCamEmbarquee = F9\n"))
             {
                 string[] s = States(g.Play("frames 2\nwait 2\nclick Course officielle\nframes 2\nclick C'EST PARTI\nwait 4\nstate\nhold Z\nhold Q\nhold E\nwait 2\nstate"
                     + "\npress Space\nframes 2\nstate\npress F9\nframes 2\nstate\npress K\nframes 2\nstate"));
@@ -80,7 +69,7 @@ namespace WakeTests
         [Fact]
         public void W18_AmbienceAndDisplayShowAtOnceAndAgainOnArrivingOnALake()
         {
-            using (var g = Game())
+            using (var g = new GameRun().StraightToGarage())
             {
                 // Escape cancelling a key capture leaves the pause (and its Réglages) open.
                 string log = g.Play("frames 2\nwait 2\nclick C'EST PARTI\nwait 4\nstate\npress Escape\nframes 3\nclick Réglages\nframes 3"

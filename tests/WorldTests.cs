@@ -68,8 +68,7 @@ namespace WakeTests
             try
             {
                 service.StandardOutput.ReadLine();   // listening
-                File.WriteAllText(g.Path2("BepInEx", "config", "fr.quarenix.draledor.circuitcreator.cfg"),
-                    "[Commandes]\nPasserEcranManette = true\n[Monde]\nRechercheLieux = http://127.0.0.1:" + port + "/search\n");
+                g.StraightToGarage("[Monde]\nRechercheLieux = http://127.0.0.1:" + port + "/search\n");
                 // Lac d'Annecy at 1 km: its elevation and photo tiles, and the map's tiles the page shows on the way.
                 string cache = CacheIn(g.Dir);
                 double lat = 45.845, lon = 6.17;
