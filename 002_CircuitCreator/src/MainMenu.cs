@@ -870,7 +870,7 @@ namespace CircuitCreator
         /// <summary>
         /// A storage failure is shown as an empty list so the menu keeps drawing.
         /// </summary>
-        private static List<string> SafeList(string scene)
+        internal static List<string> SafeList(string scene)
         {
             try
             {

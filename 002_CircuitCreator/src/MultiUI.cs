@@ -202,8 +202,7 @@ namespace CircuitCreator
             {
                 GUILayout.Space(6);
                 GUILayout.Label("Circuit", Theme.Body);
-                List<string> circuits;
-                try { circuits = CircuitStorage.List(sceneId); } catch { circuits = new List<string>(); }
+                List<string> circuits = MainMenu.SafeList(sceneId);
                 if (circuits.Count == 0)
                     GUILayout.Label("Aucun circuit sur ce lieu. Lance une balade libre puis appuie sur " + Plugin.Instance.KeyMap + " pour en dessiner un.", Theme.MutedS);
                 foreach (string n in circuits)
