@@ -93,7 +93,7 @@ namespace WakeTests
             }
             using (var b = Garage("Baie.json", Loop.Replace("100", "150")))
             {
-                string log = b.Play("frames 2\nwait 3\nclick Mes circuits\nsetclip Tiens : " + code + "\nclick Coller le code d'un ami\nframes 2\nscreen\nclick Ajouter\nframes 2\nscreen\n"
+                string log = b.Play("frames 2\nwait 3\nclick Mes circuits\nsetclip Tiens : " + code + " à plus !\nclick Coller le code d'un ami\nframes 2\nscreen\nclick Ajouter\nframes 2\nscreen\n"
                     + "setclip " + code.Substring(0, 30) + "\nclick Coller le code d'un ami\nframes 2\nscreen\nclick Jouer\nwait 4\nstate");
                 Assert.Contains("« Baie »  ·  Lotus Lake", log);
                 Assert.Contains("« Baie (2) » ajouté à tes circuits.", log);

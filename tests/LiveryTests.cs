@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using CircuitCreator;
 using UnityEngine;
 using Xunit;
@@ -72,7 +73,9 @@ namespace WakeTests
                 Assert.Contains("Livrées :", log);
                 Assert.Contains("hull=#C8102E", s[0]);
                 Assert.Contains("hull=#FFFFFF", s[1]);
-                Assert.Contains("Dossier Boats introuvable.", log);
+                // Said below the saved boats' scroll view, which is closed, not inside it.
+                Match m = Regex.Match(log, @"scroll \[\d+,(\d+),\d+,(\d+)\] .*\nlabel \[\d+,(\d+),\d+,\d+\] Dossier Boats introuvable\.");
+                Assert.True(m.Success && int.Parse(m.Groups[3].Value) >= int.Parse(m.Groups[1].Value) + int.Parse(m.Groups[2].Value), log);
                 Assert.Contains("\"boatType\": \"VeeBottomOutboardBoat\"", File.ReadAllText(g.Path2("BepInEx", "config", "CircuitCreator", "livrees.json")));
             }
         }

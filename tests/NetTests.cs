@@ -25,7 +25,7 @@ namespace WakeTests
         // Both push the throttle up during the countdown (the boat stays on its slot), then turn at the same times.
         const string Race = "11.7 echo @grid\n11.7 screen\n12.5 hold Z\n20.18 hold D\n23.58 release D\n24.8 echo @north\n24.8 screen\n"
             + "25.85 hold D\n29.25 release D\n31.52 hold D\n34.92 release D\n37.19 hold D\n40.59 release D\n44 echo @end\n44 state\n44 screen\n"
-            + "45.5 echo @rematch\n45.5 screen\n50.5 echo @menu\n50.5 state\n50.5 screen\n";
+            + "45.8 echo @rematch\n45.8 screen\n50.5 echo @menu\n50.5 state\n50.5 screen\n";
 
         [Fact]
         public void W8_TwoPlayersShareALobbyAndARaceThenGoBackAndLeave()
@@ -54,8 +54,8 @@ namespace WakeTests
                 Assert.Contains("Choisis un circuit pour la course.", Part(a, "nocircuit"));
                 // Both on the lake in the countdown, each seeing the other's boat beside it (facing south:
                 // the guest on the host's right); on the way back north the sides swap.
-                Assert.Contains(",160] 4\n", Part(a, "grid"));
-                Assert.Contains(",160] 4\n", Part(b, "grid"));
+                Assert.Contains(",160] 5\n", Part(a, "grid"));
+                Assert.Contains(",160] 5\n", Part(b, "grid"));
                 Assert.True(TagX(Part(a, "grid"), "Bob") > 960 && TagX(Part(b, "grid"), "Alice") < 960);
                 Assert.True(TagX(Part(a, "north"), "Bob") < 960);
                 // The guest brakes on the last straight: the host pulls away ahead, on its left.

@@ -39,6 +39,7 @@ namespace WakeTests
                 Assert.Contains("Course IA : 3 bots, niveau 3, 1 tour(s), parcours 200 m", p[0]);
                 var shown = Regex.Matches(p[0], Regex.Escape(Digit) + "(.+)").Cast<Match>().Select(m => m.Groups[1].Value.Trim());
                 Assert.Equal("3 2 1 GO !", string.Join(" ", shown.Where((d, i) => i == 0 || d != shown.ElementAt(i - 1))));
+                Assert.Equal(shown.Count(d => d == "2"), shown.Count(d => d == "1"));   // a second each
                 Assert.Contains(Place + "1/4", p[0]);                      // on the grid the bots are behind the player
                 Assert.Equal(3, Regex.Matches(p[1], Tag + @"\d\. ").Count);   // their name tags
                 Assert.Contains("] 4e place", p[1]);                       // then the experts overtake
@@ -169,6 +170,8 @@ namespace WakeTests
             Assert.InRange(line.Length, 300f, 320f);                     // open: no closing side
             Vector2 t;
             for (int i = 0; i < 4; i++) Assert.True((loop.Eval(loop.gateS[i], out t) - sq[i]).magnitude < 2.5f);
+            Assert.Equal(loop.gateS.OrderBy(s => s), loop.gateS);           // in order along the loop, from 0
+            Assert.InRange(loop.gateS[0], 0f, 2f);
             Assert.Equal(loop.Length - 5f, loop.Wrap(-5f), 2);
             Assert.Equal(line.Length, line.Wrap(line.Length + 50f), 2);
             Assert.True(loop.CurvatureAt(loop.gateS[1]) > 5f * loop.CurvatureAt((loop.gateS[1] + loop.gateS[2]) / 2f));

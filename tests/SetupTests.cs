@@ -51,7 +51,7 @@ public class SetupTests : IDisposable
 
     // Shows the form, clicks, and pumps its messages until done; a message box (the uninstall question) is
     // answered « Oui » so the test never blocks on it.
-    static void Click(MainForm f, string button, Func<bool> done)
+    static void Click(MainForm f, string button, Func<bool> done, Action meanwhile = null)
     {
         if (!f.Visible) f.Show();
         var answer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -61,6 +61,7 @@ public class SetupTests : IDisposable
         };
         answer.Start();
         Get<Button>(f, button).PerformClick();
+        meanwhile?.Invoke();
         for (var sw = Stopwatch.StartNew(); !done() && sw.ElapsedMilliseconds < 20000; Thread.Sleep(10)) Application.DoEvents();
         answer.Stop();
         Assert.True(done(), "step: " + Get<Label>(f, "step").Text);
@@ -118,7 +119,15 @@ public class SetupTests : IDisposable
         string d = Game();
         using (var f = new MainForm(false, d))
         {
-            Click(f, "install", () => Get<Button>(f, "launch").Visible);
+            // While it installs, the path box can't be edited and the corner cross doesn't close the window.
+            Click(f, "install", () => Get<Button>(f, "launch").Visible, () =>
+            {
+                Assert.False(Get<TextBox>(f, "pathBox").Enabled);
+                typeof(MainForm).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(f, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 840, 20, 0) });
+                Assert.False(f.IsDisposed);
+            });
+            Assert.True(Get<TextBox>(f, "pathBox").Enabled);
             Assert.StartsWith("WAKE 1.1.0 est installé !", Get<Label>(f, "step").Text);
             Assert.Equal(1f, Get<float>(f, "progress"));
         }

@@ -193,10 +193,11 @@ namespace WakeSetup
             string dir = gameDir;
             bool keep = keepData.Checked;
             bool loader = removeLoader.Checked;
-            // Every action button is disabled before the worker starts so a second click cannot
-            // start another install or removal on the same folder while this one runs; close and
-            // browse come back in the completion callback, install and uninstall through Refresh2.
-            install.Enabled = uninstall.Enabled = browse.Enabled = close.Enabled = false;
+            // Every action button and the path box are disabled before the worker starts so a
+            // second click or an edited path cannot start another install or removal on the same
+            // folder while this one runs; close, browse and the path box come back in the
+            // completion callback, install and uninstall through Refresh2.
+            install.Enabled = uninstall.Enabled = browse.Enabled = close.Enabled = pathBox.Enabled = false;
             progress = 0;
             Invalidate();
 
@@ -219,7 +220,7 @@ namespace WakeSetup
 
                 BeginInvoke(new Action(delegate
                 {
-                    close.Enabled = browse.Enabled = true;
+                    close.Enabled = browse.Enabled = pathBox.Enabled = true;
                     if (error != null)
                     {
                         step.ForeColor = Palette.Red;
@@ -374,8 +375,9 @@ namespace WakeSetup
 
         protected override void OnMouseClick(MouseEventArgs e)
         {
-            // Clicking the drawn cross closes the form, since the form has no system title bar.
-            if (e.X > ClientSize.Width - 44 && e.Y < 50) Close();
+            // Clicking the drawn cross closes the form, since the form has no system title bar;
+            // like « Fermer », it waits while an install or uninstall runs.
+            if (e.X > ClientSize.Width - 44 && e.Y < 50 && close.Enabled) Close();
             base.OnMouseClick(e);
         }
 

@@ -337,7 +337,7 @@ namespace CircuitCreator
         {
             // This shows 3, 2, 1 for the remaining ranges (2,3], (1,2] and (0,1], and never drops
             // below 1.
-            int n = Mathf.CeilToInt(Race.CountdownLeft - 0.99f);      // 3, 2, 1
+            int n = Mathf.CeilToInt(Race.CountdownLeft);      // 3, 2, 1
             if (n < 1) n = 1;
             // The alpha follows the fractional second, so each digit fades out as its second runs
             // down.

@@ -115,10 +115,8 @@ namespace CircuitCreator
                 if (z != null && z.set && m.HasProperty("_Color")) m.color = z.color;
                 if (l.finish >= 0)
                 {
-                    // Index is finish - 1: finish 1..4 (Mat, Satiné, Brillant, Métallisé) maps to
-                    // slots 0..3, and finish 0 (D'origine) falls through the guard unchanged. As
-                    // written, smooth[l.finish] reads one slot ahead for every finish, so
-                    // Métallisé (4) lands outside these four-entry arrays.
+                    // finish 0..3 (Mat, Satiné, Brillant, Métallisé) is the slot itself; D'origine
+                    // is -1 (the first chip is finish + 1) and falls through the guard unchanged.
                     float[] smooth = { 0.12f, 0.45f, 0.85f, 0.78f };
                     float[] metal = { 0f, 0f, 0.05f, 0.85f };
                     if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", smooth[l.finish]);
@@ -516,9 +514,12 @@ namespace CircuitCreator
             finally
             {
                 // The temporary target, camera and text object are always released, even when
-                // reading pixels fails, in which case null is returned.
+                // reading pixels fails, in which case null is returned. Destroy waits for the end
+                // of the frame, so the text is switched off now and the next sticker's camera
+                // does not see it.
                 RenderTexture.ReleaseTemporary(rt);
                 UnityEngine.Object.Destroy(camGO);
+                go.SetActive(false);
                 UnityEngine.Object.Destroy(go);
             }
             return result;

@@ -610,7 +610,7 @@ namespace CircuitCreator
             try
             {
                 // The Boats folder sits next to the game's data folder. A missing folder throws
-                // and is reported by the catch below.
+                // inside the scroll view, which the catch below closes before reporting it.
                 string dir = Path.Combine(Path.GetDirectoryName(Application.dataPath), "Boats");
                 boatsScroll = GUILayout.BeginScrollView(boatsScroll, GUILayout.Height(140));
                 foreach (var f in Directory.GetFiles(dir))
@@ -619,7 +619,7 @@ namespace CircuitCreator
                 GUILayout.EndScrollView();
                 GUILayout.Label("Charge-les depuis l'atelier.", Theme.Small);
             }
-            catch { GUILayout.Label("Dossier Boats introuvable.", Theme.Small); }
+            catch { GUILayout.EndScrollView(); GUILayout.Label("Dossier Boats introuvable.", Theme.Small); }
             GUILayout.EndVertical();
         }
     }

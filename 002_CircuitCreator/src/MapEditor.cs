@@ -505,7 +505,7 @@ namespace CircuitCreator
                         }
                         e.Use();
                     }
-                    else if (e.button == 1 && hit >= 0)
+                    else if (e.button == 1 && hit >= 0 && editMode == 0)
                     {
                         PushUndo();
                         edit.RemoveGate(hit);

@@ -282,7 +282,7 @@ namespace CircuitCreator
             // The template's copies are already instantiated, so it can be destroyed.
             UnityEngine.Object.Destroy(model);
 
-            CountdownLeft = Settings.Countdown.Value ? 3.99f : 0f;
+            CountdownLeft = Settings.Countdown.Value ? 3f : 0f;
             Finished = false;
             PlayerProgress = -leadIn;
             PlayerFinishTime = -1f;

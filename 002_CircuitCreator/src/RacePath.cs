@@ -64,9 +64,9 @@ namespace CircuitCreator
                 p.curv.Add(Curvature(a, b, c));
             }
 
-            // Searching 0 to twice the length covers the whole path from any start, so each gate
-            // gets its best arc position.
-            foreach (Vector2 g in way) p.gateS.Add(p.Project(g, 0f, p.Length * 2f));
+            // Searching 0 to the length, with nothing behind 0, covers the whole path once, so each
+            // gate gets its best arc position within [0, Length].
+            foreach (Vector2 g in way) p.gateS.Add(p.Project(g, 0f, p.Length, 0f));
             return p;
         }
 

@@ -217,10 +217,10 @@ namespace CircuitCreator
             for (int k = i + Prefix.Length; k < t.Length; k++)
             {
                 char ch = t[k];
-                // Whitespace is skipped, which lets codes broken across lines by chat still join
-                // up. Any other character ends the code.
+                // Line breaks are skipped, which lets codes broken across lines by chat still join
+                // up. Any other character, a space included, ends the code.
                 if (char.IsLetterOrDigit(ch) || ch == '+' || ch == '/' || ch == '=') sb.Append(ch);
-                else if (!char.IsWhiteSpace(ch)) break;
+                else if (ch != '\n' && ch != '\r') break;
             }
             byte[] data;
             try { data = Convert.FromBase64String(sb.ToString()); }

@@ -412,9 +412,9 @@ namespace CircuitCreator
             // A switch seen for the first time starts at rest, so it does not animate on first
             // display.
             if (!anim.TryGetValue(id, out tt)) tt = value ? 1 : 0;
-            // The switch moves 8 units per second of unscaled time, so a full slide takes 0.125s
-            // and still runs while the game is paused.
-            tt = Mathf.MoveTowards(tt, value ? 1 : 0, Time.unscaledDeltaTime * 8f);
+            // The switch moves 8 units per second of unscaled time, once a frame on Repaint, so a
+            // full slide takes 0.125s and still runs while the game is paused.
+            tt = Mathf.MoveTowards(tt, value ? 1 : 0, Event.current.type == EventType.Repaint ? Time.unscaledDeltaTime * 8f : 0f);
             anim[id] = tt;
             var track = new Rect(r.x, r.y + 4, 48, 24);
             GUI.DrawTexture(track, TrackTex(false));

@@ -58,6 +58,11 @@ namespace CircuitCreator
         private static volatile bool workerDone;
         private static volatile string workerError;
         /// <summary>
+        /// The last computing thread. A cancelled one still runs on the shared fields, so a new
+        /// generation waits for it to end before starting its own.
+        /// </summary>
+        private static Thread worker;
+        /// <summary>
         /// Each Start or Cancel increments this, so callbacks from an earlier generation see a
         /// different value and do nothing.
         /// </summary>
@@ -213,7 +218,7 @@ namespace CircuitCreator
                     int rest = toDecodeDem.Count + toDecodeImg.Count;
                     Progress = 0.7f + 0.1f * (total - rest) / Mathf.Max(1, total);
                     Message = "Préparation des images…";
-                    if (rest == 0)
+                    if (rest == 0 && (worker == null || !worker.IsAlive))
                     {
                         // Raw bytes are released once decoded; only the pixel dictionaries go to
                         // the worker thread.
@@ -223,7 +228,7 @@ namespace CircuitCreator
                         Message = "Construction du relief…";
                         workerDone = false;
                         workerError = null;
-                        var th = new Thread(Compute);
+                        var th = worker = new Thread(Compute);
                         th.IsBackground = true;
                         th.Start();
                     }

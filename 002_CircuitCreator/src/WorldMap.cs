@@ -44,9 +44,8 @@ namespace CircuitCreator
             if (Override != null)
             {
                 foreach (var o in Override) if (o != null) found.Add(o);
-                return found;
             }
-            foreach (var t in Resources.FindObjectsOfTypeAll<Terrain>())
+            else foreach (var t in Resources.FindObjectsOfTypeAll<Terrain>())
             {
                 if (t == null || t.terrainData == null) continue;
                 if (t.hideFlags != HideFlags.None) continue; // objets caches ou d'editeur
