@@ -21,7 +21,7 @@ namespace CircuitCreator
         static Material ghostMat;
 
         static readonly List<Shown> shown = new List<Shown>();
-        class Shown { public GhostData data; public GameObject go; public Color color; public string label; }
+        class Shown { public GhostData data; public GameObject go; public Material mat; public Color color; public string label; }
 
         // --------------------------------------------------------------------------------- fichiers
 
@@ -239,13 +239,14 @@ namespace CircuitCreator
                 r.receiveShadows = false;
             }
             go.SetActive(false);
-            return new Shown { data = d, go = go, color = col, label = label };
+            return new Shown { data = d, go = go, mat = m, color = col, label = label };
         }
 
         public static void Clear()
         {
             // Destroying the root also removes every ghost object. shownCourse is reset so the
-            // next Tick spawns them again.
+            // next Tick spawns them again. Each ghost's own material goes with it.
+            foreach (Shown sh in shown) UnityEngine.Object.Destroy(sh.mat);
             shown.Clear();
             if (ghostRoot != null) UnityEngine.Object.Destroy(ghostRoot);
             ghostRoot = null;

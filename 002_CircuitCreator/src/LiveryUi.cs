@@ -163,9 +163,9 @@ namespace CircuitCreator
                     : "Glisser : tourner autour du bateau (360°)  ·  Molette : zoom",
                 Theme.MutedS);
 
-            // Auto-spin pauses while the user drags, so it does not fight manual orbiting or
-            // sticker placement.
-            if (autoSpin && !orbiting && !placing) yaw += Time.unscaledDeltaTime * 12;
+            // Auto-spin turns once per frame, on Repaint, and pauses while the user drags, so it
+            // does not fight manual orbiting or sticker placement.
+            if (autoSpin && !orbiting && !placing && e.type == EventType.Repaint) yaw += Time.unscaledDeltaTime * 12;
 
             switch (e.type)
             {
@@ -504,7 +504,9 @@ namespace CircuitCreator
                 if (GUILayout.Button("X", Theme.BtnSmall, GUILayout.Width(36), GUILayout.Height(34)))
                 {
                     l.decals.RemoveAt(i);
-                    // Keeps the selection within range after a removal; an empty list gives -1.
+                    // Keeps the selection on the same sticker, and within range after a removal; an
+                    // empty list gives -1.
+                    if (i < decal) decal--;
                     if (decal >= l.decals.Count) decal = l.decals.Count - 1;
                     Changed(true);
                     GUILayout.EndHorizontal();

@@ -115,7 +115,7 @@ namespace CircuitCreator
             if (first)   /* modèle vide : cube de remplacement */
             {
                 GameObject placeholder = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                UnityEngine.Object.Destroy(placeholder.GetComponent<Collider>());
+                UnityEngine.Object.DestroyImmediate(placeholder.GetComponent<Collider>());
                 placeholder.transform.SetParent(m.transform, false);
                 placeholder.transform.localScale = new Vector3(2.4f, 0.8f, 7f);
                 modelBounds = new Bounds(Vector3.zero, placeholder.transform.localScale);

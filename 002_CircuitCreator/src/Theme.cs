@@ -747,7 +747,9 @@ namespace CircuitCreator
         {
             // Zero or negative times mean "no time" and show a placeholder.
             if (s <= 0) return "--:--.--";
-            // For example, 75.5 gives "1:15.50". The minutes are not zero-padded.
+            // For example, 75.5 gives "1:15.50". The minutes are not zero-padded. Rounding to
+            // hundredths first lets 59.996 carry into "1:00.00".
+            s = Mathf.Round(s * 100f) / 100f;
             int m = (int)(s / 60); return m + ":" + (s - m * 60).ToString("00.00");
         }
 
