@@ -48,7 +48,7 @@ namespace WakeSetup
             gameDir = dir ?? Core.FolderFromRegistry();
             if (!Core.IsGameFolder(gameDir)) gameDir = Core.FindGame();
 
-            Label l1 = new Label
+            Label folderLabel = new Label
             {
                 Text = "Dossier du jeu (Steam)",
                 Font = Palette.Title(10.5f), ForeColor = Palette.Muted, BackColor = Color.Transparent,
@@ -62,7 +62,7 @@ namespace WakeSetup
             };
             // Typing a path re-checks it on every keystroke, so the status line and buttons always
             // match the text shown.
-            pathBox.TextChanged += delegate { gameDir = pathBox.Text.Trim(); Refresh2(); };
+            pathBox.TextChanged += delegate { gameDir = pathBox.Text.Trim(); CheckFolder(); };
             browse = new PrismButton { Text = "Parcourir…", Location = new Point(676, 237), Size = new Size(140, 36) };
             browse.Click += delegate { Browse(); };
 
@@ -113,7 +113,7 @@ namespace WakeSetup
             close = new PrismButton { Text = "Fermer", Location = new Point(676, 450), Size = new Size(140, 52) };
             close.Click += delegate { Close(); };
 
-            Controls.AddRange(new Control[] { l1, pathBox, browse, status, keepData, removeLoader, step, install, uninstall, launch, close });
+            Controls.AddRange(new Control[] { folderLabel, pathBox, browse, status, keepData, removeLoader, step, install, uninstall, launch, close });
             if (uninstallMode)
             {
                 install.Visible = false;
@@ -125,10 +125,10 @@ namespace WakeSetup
                 uninstall.Font = install.Font;
                 uninstall.Text = "Désinstaller WAKE";
             }
-            Refresh2();
+            CheckFolder();
         }
 
-        private void Refresh2()
+        private void CheckFolder()
         {
             // The status line, the enabled buttons and the uninstall options are all derived from
             // the folder and its installed version; a null version means the extension is not
@@ -196,7 +196,7 @@ namespace WakeSetup
             // Every action button and the path box are disabled before the worker starts so a
             // second click or an edited path cannot start another install or removal on the same
             // folder while this one runs; close, browse and the path box come back in the
-            // completion callback, install and uninstall through Refresh2.
+            // completion callback, install and uninstall through CheckFolder.
             install.Enabled = uninstall.Enabled = browse.Enabled = close.Enabled = pathBox.Enabled = false;
             progress = 0;
             Invalidate();
@@ -225,10 +225,10 @@ namespace WakeSetup
                     {
                         step.ForeColor = Palette.Red;
                         step.Text = "Erreur : " + error;
-                        // Setting progress back to -1 hides the bar, and Refresh2 re-enables the
+                        // Setting progress back to -1 hides the bar, and CheckFolder re-enables the
                         // buttons that match the folder's current state.
                         progress = -1;
-                        Refresh2();
+                        CheckFolder();
                         Invalidate();
                         return;
                     }
@@ -236,9 +236,9 @@ namespace WakeSetup
                     if (remove)
                     {
                         step.Text = "WAKE a été désinstallé. Le jeu redémarre avec ses menus d'origine.";
-                        Refresh2();
+                        CheckFolder();
                         // In uninstall mode there is nothing left to remove once it has finished,
-                        // so the button stays off even if Refresh2 enabled it.
+                        // so the button stays off even if CheckFolder enabled it.
                         if (uninstallMode) uninstall.Enabled = false;
                     }
                     else
