@@ -118,14 +118,14 @@ namespace CircuitCreator
                 var r = active[i];
                 if (!r.www.isDone) continue;
                 active.RemoveAt(i);
-                byte[] ok = null;
+                byte[] data = null;
                 if (string.IsNullOrEmpty(r.www.error) && r.www.bytes != null && r.www.bytes.Length > 0)
                 {
-                    ok = r.www.bytes;
+                    data = r.www.bytes;
                     try
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(r.path));
-                        File.WriteAllBytes(r.path, ok);
+                        File.WriteAllBytes(r.path, data);
                     }
                     catch (Exception e) { Plugin.Log.LogWarning("Cache tuile : " + e.Message); }
                 }
@@ -145,7 +145,7 @@ namespace CircuitCreator
                 {
                     // Each callback is isolated, so one throwing does not stop the others or the
                     // polling loop.
-                    try { cb(ok); } catch (Exception e) { Plugin.Log.LogError(e); }
+                    try { cb(data); } catch (Exception e) { Plugin.Log.LogError(e); }
                 }
             }
             // Refills free slots in the same call, keeping at most MaxActive downloads in flight.

@@ -198,7 +198,7 @@ namespace CircuitCreator
         Color32[] ComposeFromSplats(int res)
         {
             var cache = new Dictionary<Terrain, Color32[]>();
-            var sizes = new Dictionary<Terrain, int>();
+            var widths = new Dictionary<Terrain, int>();
             var heights = new Dictionary<Terrain, int>();
             var chosen = new Dictionary<Terrain, SplatPrototype>();
             // Plusieurs terrains peuvent partager la même photo :
@@ -240,7 +240,7 @@ namespace CircuitCreator
                         imgH[src] = ah;
                     }
                     cache[t] = px;
-                    sizes[t] = imgW[src];
+                    widths[t] = imgW[src];
                     heights[t] = imgH[src];
                     chosen[t] = chosenProto;
                 }
@@ -273,7 +273,7 @@ namespace CircuitCreator
                         float v = (wy - p.z + proto.tileOffset.y) / proto.tileSize.y;
                         u -= Mathf.Floor(u);
                         v -= Mathf.Floor(v);
-                        int iw = sizes[tr], ih = heights[tr];
+                        int iw = widths[tr], ih = heights[tr];
                         // The minus half shifts to pixel centres, so u of 0 samples the first
                         // pixel's centre rather than its edge.
                         col = Bilinear(px, iw, ih, u * iw - 0.5f, v * ih - 0.5f);

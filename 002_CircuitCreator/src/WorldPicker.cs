@@ -10,7 +10,7 @@ namespace CircuitCreator
     {
         private WorldPlace place = WorldPlace.Presets[0].Clone();
         /// <summary>Le nom vient d'une liste : un clic sur la carte le remplace par « Mon spot ».</summary>
-        private bool listName = true;
+        private bool nameFromList = true;
 
         // vue de la carte : centre en pixels du zoom courant
         private int zoom;
@@ -222,13 +222,13 @@ namespace CircuitCreator
         {
             place = new WorldPlace
             {
-                name = listName ? "Mon spot" : place.name,
+                name = nameFromList ? "Mon spot" : place.name,
                 lat = Math.Round(lat, 5),
                 lon = Math.Round(((lon + 540.0) % 360.0) - 180.0, 5),
                 sizeKm = place.sizeKm,
                 waterOffset = place.waterOffset
             };
-            listName = false;
+            nameFromList = false;
         }
 
         // -------------------------------------------------------------- listes
@@ -238,7 +238,7 @@ namespace CircuitCreator
             if (GUILayout.Button(p.name + "   ·   " + p.sizeKm.ToString("0.#") + " km", on ? Theme.ChipOn : Theme.Chip))
             {
                 place = p.Clone();
-                listName = true;
+                nameFromList = true;
                 CenterOn(place, mapW);
             }
         }
@@ -293,7 +293,7 @@ namespace CircuitCreator
             }
             string name = (it.display_name ?? "").Split(',')[0].Trim();
             place = new WorldPlace { name = name.Length > 0 ? name : "Mon spot", lat = lat, lon = lon, sizeKm = place.sizeKm, waterOffset = place.waterOffset };
-            listName = true;
+            nameFromList = true;
             CenterOn(place, mapW);
         }
 
