@@ -283,10 +283,10 @@ namespace CircuitCreator
             Vector3 start = c + lenAxis * Mathf.Lerp(horiz, -horiz, Mathf.Clamp01(d.along))
                 + Vector3.up * Mathf.Lerp(-h.y, h.y, Mathf.Clamp01(d.height))
                 + beamAxis * (depth + 3f);
-            Vector3 target = root.TransformPoint(start);
+            Vector3 rayOrigin = root.TransformPoint(start);
             Vector3 dir = root.TransformDirection(-beamAxis);
             Vector3 point, normal;
-            if (!Raycast(hull, new Ray(target, dir), out point, out normal)) return false;
+            if (!Raycast(hull, new Ray(rayOrigin, dir), out point, out normal)) return false;
             d.lp = root.InverseTransformPoint(point);
             d.ln = root.InverseTransformDirection(normal);
             d.placed = true;
@@ -420,7 +420,7 @@ namespace CircuitCreator
             MeshRenderer mr = go.GetComponent<MeshRenderer>();
             mr.sharedMaterial = font.material;
             Bounds b = mr.bounds;
-            float margin = style == 2 ? 1.6f : (style == 1 ? 1.25f : 1.25f);
+            float margin = style == 2 ? 1.6f : 1.25f;
             float hMargin = style == 1 ? 1.5f : 1.35f;
             float w = Mathf.Max(0.1f, b.size.x) * margin;
             float h = Mathf.Max(0.1f, b.size.y) * hMargin;
@@ -456,7 +456,7 @@ namespace CircuitCreator
                 int rw, rh;
                 Color32[] px = WorldMap.ReadTexture(rt, 4096, out rw, out rh, true);
                 Color32[] dst = new Color32[rw * rh];
-                float glow = Mathf.Min(rw, rh) * (style == 1 ? 0.5f : 0.22f);
+                float cornerRadius = Mathf.Min(rw, rh) * (style == 1 ? 0.5f : 0.22f);
                 for (int y = 0; y < rh; y++)
                     for (int x = 0; x < rw; x++)
                     {
@@ -473,14 +473,14 @@ namespace CircuitCreator
                         Color bgp = new Color(0f, 0f, 0f, 0f);
                         if (bg.a > 0.01f)
                         {
-                            // Clamping the pixel centre into the rectangle inset by glow gives the
+                            // Clamping the pixel centre into the rectangle inset by cornerRadius gives the
                             // nearest point of that inner box; the distance to it rounds the
-                            // background corners with radius glow.
-                            float cx = Mathf.Clamp(x + 0.5f, glow, rw - glow), cy = Mathf.Clamp(y + 0.5f, glow, rh - glow);
+                            // background corners with radius cornerRadius.
+                            float cx = Mathf.Clamp(x + 0.5f, cornerRadius, rw - cornerRadius), cy = Mathf.Clamp(y + 0.5f, cornerRadius, rh - cornerRadius);
                             float d = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), new Vector2(cx, cy));
-                            // The 0.5 offset gives a one-pixel soft edge: d = glow yields 0.5 of
-                            // bg.a, and d = glow + 0.5 yields 0.
-                            float near = Mathf.Clamp01(glow - d + 0.5f) * bg.a;
+                            // The 0.5 offset gives a one-pixel soft edge: d = cornerRadius yields 0.5 of
+                            // bg.a, and d = cornerRadius + 0.5 yields 0.
+                            float near = Mathf.Clamp01(cornerRadius - d + 0.5f) * bg.a;
                             if (style == 2 && bg.a > 0.01f)        // bandeau biseauté
                             {
                                 // The skew grows from 0 at the bottom row to 0.35·rh at the top,
@@ -492,10 +492,10 @@ namespace CircuitCreator
                             bgp = new Color(bg.r, bg.g, bg.b, near);
                             if (style == 1 && near > 0f)           // numéro : anneau autour
                             {
-                                // Only pixels fully inside the disc (glow - d ≥ 1) and in its
+                                // Only pixels fully inside the disc (cornerRadius - d ≥ 1) and in its
                                 // outer 14 % of radius get the ring, so the ring never touches the
                                 // soft anti-aliased rim.
-                                float fill = Mathf.Clamp01(glow - d) < 1f ? 0f : (d > glow * 0.86f ? 1f : 0f);
+                                float fill = Mathf.Clamp01(cornerRadius - d) < 1f ? 0f : (d > cornerRadius * 0.86f ? 1f : 0f);
                                 bgp = Color.Lerp(bgp, fg, fill * 0.9f);
                             }
                         }

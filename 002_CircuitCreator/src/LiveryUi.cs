@@ -81,11 +81,11 @@ namespace CircuitCreator
             radius = Mathf.Max(1.5f, bounds.extents.magnitude);
             if (hull != null)
             {
-                Vector3 hx, hy, hz, hc;
-                Livery.HullAxes(boatTr, hull, out hx, out hy, out hz, out hc);
+                Vector3 lenAxis, beamAxis, hullCenter, halfSize;
+                Livery.HullAxes(boatTr, hull, out lenAxis, out beamAxis, out hullCenter, out halfSize);
                 // Orbit yaw is measured from the hull's own forward axis, so the preset viewpoints
                 // match the hull regardless of how the model is oriented.
-                baseRot = Quaternion.LookRotation(boatTr.TransformDirection(hx), boatTr.up);
+                baseRot = Quaternion.LookRotation(boatTr.TransformDirection(lenAxis), boatTr.up);
             }
             else baseRot = boatTr.rotation;
             return true;
@@ -114,10 +114,10 @@ namespace CircuitCreator
             float frac = (panelRight + (sw - panelRight) / 2f - sw / 2f) / (sw / 2f);
             // Half the visible width at unit distance: vertical half-angle tangent times aspect,
             // so multiplying by dist converts the fraction into world units at the boat.
-            float halfH = Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad) * cam.aspect;
+            float halfWidth = Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad) * cam.aspect;
             // Moving against the right axis slides the view so the boat appears right of centre;
             // the rotation is left unchanged so the orbit still pivots on the boat.
-            cam.transform.position -= cam.transform.right * (frac * dist * halfH);
+            cam.transform.position -= cam.transform.right * (frac * dist * halfWidth);
         }
 
         /// <summary>The garage tabs set a viewpoint (yaw/pitch degrees).</summary>
@@ -139,7 +139,7 @@ namespace CircuitCreator
             var l = b != null ? Livery.Current(b) : null;
             // A sticker counts as active only on the sticker tab with a valid index; otherwise
             // every drag orbits.
-            Decal dec = l != null && tab == 1 && decal >= 0 && decal < l.decals.Count
+            Decal selectedDecal = l != null && tab == 1 && decal >= 0 && decal < l.decals.Count
                 ? l.decals[decal] : null;
 
             // Viewpoint buttons inside the preview.
@@ -158,7 +158,7 @@ namespace CircuitCreator
             // With a sticker selected, a left click that hits the hull places it; any other drag
             // orbits the camera.
             GUI.Label(new Rect(preview.x + 30, preview.y + 20, preview.width - 60, 40),
-                dec != null
+                selectedDecal != null
                     ? "<b>Clique sur la coque</b> pour coller l'autocollant sélectionné, puis fais-le glisser.  ·  Clic droit + glisser : tourner  ·  Molette : zoom"
                     : "Glisser : tourner autour du bateau (360°)  ·  Molette : zoom",
                 Theme.MutedS);
@@ -176,7 +176,7 @@ namespace CircuitCreator
                     if (new Rect(bx, by, 652, 38).Contains(mp)) break;
                     downPos = mp; downTime = Time.realtimeSinceStartup;
                     // If the raycast misses the hull, the same click falls back to orbiting.
-                    if (e.button == 0 && dec != null && TryPlace(b, dec, mp))
+                    if (e.button == 0 && selectedDecal != null && TryPlace(b, selectedDecal, mp))
                     {
                         placing = true; e.Use();
                     }
@@ -186,9 +186,9 @@ namespace CircuitCreator
                     }
                     break;
                 case EventType.MouseDrag:
-                    if (placing && dec != null)
+                    if (placing && selectedDecal != null)
                     {
-                        TryPlace(b, dec, mp);
+                        TryPlace(b, selectedDecal, mp);
                         e.Use();
                     }
                     else if (orbiting)
@@ -361,26 +361,26 @@ namespace CircuitCreator
             GUILayout.EndVertical();
 
             GUILayout.Space(10);
-            var z2 = l.zones.Find(z => z.field == Livery.ZoneFields[zone]);
-            var m2 = Livery.ZoneMaterial(b, z2.field);
-            Color cur2 = z2.set ? z2.color : (m2 != null && m2.HasProperty("_Color") ? m2.color : Color.white);
+            var selZone = l.zones.Find(z => z.field == Livery.ZoneFields[zone]);
+            var selMat = Livery.ZoneMaterial(b, selZone.field);
+            Color selColor = selZone.set ? selZone.color : (selMat != null && selMat.HasProperty("_Color") ? selMat.color : Color.white);
 
             GUILayout.BeginVertical(Theme.CardS);
             GUILayout.BeginHorizontal();
             GUILayout.Label(Livery.ZoneNames[zone], Theme.H3);
             GUILayout.FlexibleSpace();
-            if (z2.set && GUILayout.Button("Couleur d'origine", Theme.BtnSmall))
+            if (selZone.set && GUILayout.Button("Couleur d'origine", Theme.BtnSmall))
             {
-                Livery.ResetZone(b, z2);
+                Livery.ResetZone(b, selZone);
                 Changed(false);
             }
             GUILayout.EndHorizontal();
 
-            Color nc = ColorPicker(cur2);
-            if (nc != cur2)
+            Color nc = ColorPicker(selColor);
+            if (nc != selColor)
             {
-                z2.set = true;
-                z2.color = nc;
+                selZone.set = true;
+                selZone.color = nc;
                 Changed(false);
             }
             GUILayout.EndVertical();

@@ -15,8 +15,8 @@ namespace CircuitCreator
         private int freeStart;
         private int courseIdx;
         private string myCircuit;
-        private Vector2 scroll;
-        private Vector2 scroll2;
+        private Vector2 driveScroll;
+        private Vector2 listScroll;
         private string confirmDel;
         private bool confirmQuit;
         private CircuitData pendingWorldCircuit;
@@ -411,11 +411,10 @@ namespace CircuitCreator
                 int low = 0;
                 int high = 255;
                 int sum = 0;
-                int total = count;
                 for (int v = 0; v < 256; v++)
                 {
                     sum += histogram[v];
-                    if (sum > total * 0.01f)
+                    if (sum > count * 0.01f)
                     {
                         low = v;
                         break;
@@ -425,7 +424,7 @@ namespace CircuitCreator
                 for (int v = 255; v >= 0; v--)
                 {
                     sum += histogram[v];
-                    if (sum > total * 0.01f)
+                    if (sum > count * 0.01f)
                     {
                         high = v;
                         break;
@@ -527,7 +526,7 @@ namespace CircuitCreator
             Rect content = new Rect(324f, 34f, contentW, h - 68f);
             Theme.Logo(new Rect(side.x + 26f, side.y + 22f, 200f, 80f), 1f, 1f);
             GUI.Label(new Rect(side.x + 28f, side.y + 90f, 220f, 20f), "DESIGN IT, DRIVE IT : SPEEDBOATS", Theme.Kicker);
-            Theme.Fill(new Rect(side.x + 24f, side.y + 124f, side.width - 48f, 1f), Theme.Line_);
+            Theme.Fill(new Rect(side.x + 24f, side.y + 124f, side.width - 48f, 1f), Theme.LineColor);
             GUILayout.BeginArea(new Rect(side.x, side.y + 136f, side.width, side.height - 136f));
             NavItem(Page.Piloter, "Piloter", Icon.Drive);
             NavItem(Page.Monde, "Partout dans le monde", Icon.Globe);
@@ -656,7 +655,7 @@ namespace CircuitCreator
             GUILayout.Space(10f);
             GUILayout.BeginHorizontal();
             GUILayout.BeginVertical(Theme.CardS, GUILayout.Width(content.width * 0.48f), GUILayout.Height(270f));
-            scroll = GUILayout.BeginScrollView(scroll, GUIStyle.none, GUI.skin.verticalScrollbar);
+            driveScroll = GUILayout.BeginScrollView(driveScroll, GUIStyle.none, GUI.skin.verticalScrollbar);
             bool canLaunch = true;
             if (mode == 0)
             {
@@ -849,7 +848,7 @@ namespace CircuitCreator
             }
             else
             {
-                Theme.Fill(new Rect(r.x, r.yMax - 1f, r.width, 1f), Theme.Line_);
+                Theme.Fill(new Rect(r.x, r.yMax - 1f, r.width, 1f), Theme.LineColor);
             }
             // An invisible button over the whole card. Selecting a lake reloads that lake's saved
             // indices and clears the chosen circuit.
@@ -983,7 +982,7 @@ namespace CircuitCreator
             try
             {
                 string[] boats = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Application.dataPath), "Boats"));
-                scroll2 = GUILayout.BeginScrollView(scroll2, GUILayout.Height(150f));
+                listScroll = GUILayout.BeginScrollView(listScroll, GUILayout.Height(150f));
                 foreach (string file in boats)
                     GUILayout.Label("•  " + Path.GetFileNameWithoutExtension(file) + "   (" + Path.GetExtension(file).TrimStart('.').ToLower() + ")", Theme.Body);
                 GUILayout.EndScrollView();
@@ -1018,7 +1017,7 @@ namespace CircuitCreator
             }
             GUILayout.EndHorizontal();
             DrawImport();
-            scroll2 = GUILayout.BeginScrollView(scroll2, GUIStyle.none, GUI.skin.verticalScrollbar);
+            listScroll = GUILayout.BeginScrollView(listScroll, GUIStyle.none, GUI.skin.verticalScrollbar);
             foreach (ActiveScene s in new[] { ActiveScene.LotusLake, ActiveScene.GlenCanyon })
             {
                 string scene = LakeScene(s);

@@ -120,8 +120,7 @@ namespace CircuitCreator {
         int i = Mathf.Clamp(FpsLimit.Value, 0, FpsValues.Length - 1);
         // VSync is only turned on when the frame-rate limit is "unlimited", because an active
         // vSyncCount makes Unity ignore targetFrameRate.
-        int vsync = VSync.Value > 0 && FpsValues[i] == 0 ? 1 : 0;
-        QualitySettings.vSyncCount = vsync;
+        QualitySettings.vSyncCount = VSync.Value > 0 && FpsValues[i] == 0 ? 1 : 0;
         // A frame-rate value of 0 means unlimited, which Unity expects as -1.
         Application.targetFrameRate = FpsValues[i] == 0 ? -1 : FpsValues[i];
       } catch (Exception ex) {

@@ -373,8 +373,8 @@ namespace CircuitCreator
             Card("Règles");
             bool coll = Theme.Toggle(Settings.BotCollisions.Value, "Bots solides (collisions)");
             if (coll != Settings.BotCollisions.Value) Settings.BotCollisions.Value = coll;
-            bool off = Theme.Toggle(Settings.BotsInOfficial.Value, "Bots aussi sur les courses officielles");
-            if (off != Settings.BotsInOfficial.Value) Settings.BotsInOfficial.Value = off;
+            bool official = Theme.Toggle(Settings.BotsInOfficial.Value, "Bots aussi sur les courses officielles");
+            if (official != Settings.BotsInOfficial.Value) Settings.BotsInOfficial.Value = official;
             bool cd = Theme.Toggle(Settings.Countdown.Value, "Compte à rebours 3-2-1");
             if (cd != Settings.Countdown.Value) Settings.Countdown.Value = cd;
             GUILayout.Label("Les temps des courses avec bots sur tes circuits restent locaux ; sur les courses officielles, ton temps est envoyé au classement Steam comme d'habitude.", Theme.Small);
@@ -404,8 +404,8 @@ namespace CircuitCreator
             if (sp != Settings.HudSpeed.Value) Settings.HudSpeed.Value = sp;
             bool mm = Theme.Toggle(Settings.HudMinimap.Value, "Mini-carte");
             if (mm != Settings.HudMinimap.Value) Settings.HudMinimap.Value = mm;
-            bool racB = Theme.Toggle(Settings.HudRace.Value, "Classement en course");
-            if (racB != Settings.HudRace.Value) Settings.HudRace.Value = racB;
+            bool race = Theme.Toggle(Settings.HudRace.Value, "Classement en course");
+            if (race != Settings.HudRace.Value) Settings.HudRace.Value = race;
             bool ci = Theme.Toggle(Settings.HudCircuit.Value, "Bandeau tour / bouée / chrono");
             if (ci != Settings.HudCircuit.Value) Settings.HudCircuit.Value = ci;
             EndCard();

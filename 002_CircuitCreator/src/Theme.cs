@@ -16,7 +16,7 @@ namespace CircuitCreator
         public static readonly Color Panel     = Hex(0x0f1828, 0.86f);
         public static readonly Color Card      = Hex(0x16233a, 0.78f);
         public static readonly Color CardHover = Hex(0x1f3150, 0.90f);
-        public static readonly Color Line_     = new Color(1f, 1f, 1f, 0.09f);
+        public static readonly Color LineColor = new Color(1f, 1f, 1f, 0.09f);
         public static readonly Color Accent    = Hex(0x35d0ff);   // cyan
         public static readonly Color AccentDark= Hex(0x1b86b0);
         public static readonly Color Violet    = Hex(0x8b5cf6);
@@ -597,16 +597,16 @@ namespace CircuitCreator
                     {
                         // The first pass draws a curved meridian on the right half. The second
                         // stops after one step and draws a straight vertical meridian instead.
-                        float order = m == 0 ? 0.42f : 0.0f;
+                        float bulge = m == 0 ? 0.42f : 0.0f;
                         Vector2 prev = ctr + new Vector2(0, -R * 0.85f);
                         for (int i = 1; i <= 12; i++)
                         {
                             float a = Mathf.PI * i / 12f;
-                            Vector2 p = ctr + new Vector2(Mathf.Sin(a) * R * order, -Mathf.Cos(a) * R * 0.85f);
+                            Vector2 p = ctr + new Vector2(Mathf.Sin(a) * R * bulge, -Mathf.Cos(a) * R * 0.85f);
                             Line(prev, p, c, w * 0.8f); prev = p;
-                            if (m == 1 && order == 0) break;
+                            if (m == 1 && bulge == 0) break;
                         }
-                        if (order == 0) Line(ctr + new Vector2(0, -R * 0.85f), ctr + new Vector2(0, R * 0.85f), c, w * 0.8f);
+                        if (bulge == 0) Line(ctr + new Vector2(0, -R * 0.85f), ctr + new Vector2(0, R * 0.85f), c, w * 0.8f);
                     }
                     break;
                 case Icon.Boat:    // hull + cabin
