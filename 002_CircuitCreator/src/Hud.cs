@@ -57,25 +57,25 @@ namespace CircuitCreator
 
             // Le tableau de bord suit l'échelle réglée, via une matrice GUI.
             float sc = Mathf.Clamp(Settings.HudScale.Value, 0.6f, 1.6f);
-            // The HUD is laid out in virtual units. S and H are the screen size divided by the
+            // The HUD is laid out in virtual units. W and H are the screen size divided by the
             // scale, so right and bottom anchors stay at the screen edges. For example, with a
-            // 1920 px width and a scale of 1.6, S is 1200.
+            // 1920 px width and a scale of 1.6, W is 1200.
             Matrix4x4 prev = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(sc, sc, 1f));
-            float S = Screen.width / sc;
+            float W = Screen.width / sc;
             float H = Screen.height / sc;
 
             // Le HUD disparaît au masquage.
             if (!Hidden)
             {
-                if (Settings.HudSpeed.Value) DrawSpeed(player, new Rect(S - 250f, H - 250f, 230f, 230f));
-                if (Settings.HudMinimap.Value) DrawMinimap(player, new Rect(S - 250f, 20f, 230f, 230f));
-                if (Settings.HudCircuit.Value && CourseBuilder.IsActive) DrawCircuitBanner(S);
+                if (Settings.HudSpeed.Value) DrawSpeed(player, new Rect(W - 250f, H - 250f, 230f, 230f));
+                if (Settings.HudMinimap.Value) DrawMinimap(player, new Rect(W - 250f, 20f, 230f, 230f));
+                if (Settings.HudCircuit.Value && CourseBuilder.IsActive) DrawCircuitBanner(W);
                 if (Settings.HudRace.Value && Race.Active) DrawStandings(new Rect(20f, H * 0.28f, 240f, 400f));
             }
             // Compte à rebours et résultats : jamais masqués, ce sont des ordres de course.
-            if (Race.Active && Race.CountdownLeft > 0f) DrawCountdown(S, H);
-            else if (Race.Active && Race.CountdownLeft == 0f && goFlash > 0f) DrawGo(S, H);
+            if (Race.Active && Race.CountdownLeft > 0f) DrawCountdown(W, H);
+            else if (Race.Active && Race.CountdownLeft == 0f && goFlash > 0f) DrawGo(W, H);
             // The matrix is restored before the results screen, which lays itself out in real
             // screen pixels.
             GUI.matrix = prev;
@@ -231,13 +231,13 @@ namespace CircuitCreator
                     Vector3 p = b.transform.position - off;
                     pts.Add(new Vector2(p.x, p.z));
                 }
-                // Only Sprint courses draw a fainter closing segment from the last buoy back to
+                // Only Loop courses draw a fainter closing segment from the last buoy back to
                 // the first.
-                bool longParcours = c.courseType == Course.CourseType.Loop;
+                bool isLoop = c.courseType == Course.CourseType.Loop;
 
                 for (int i = 0; i < pts.Count - 1; i++)
                     Theme.Line(scr(pts[i]), scr(pts[i + 1]), new Color(1, 1, 1, 0.55f), 2f);
-                if (longParcours && pts.Count > 2)
+                if (isLoop && pts.Count > 2)
                     Theme.Line(scr(pts[pts.Count - 1]), scr(pts[0]), new Color(1, 1, 1, 0.35f), 2f);
                 for (int i = 0; i < pts.Count; i++)
                 {

@@ -408,13 +408,13 @@ namespace CircuitCreator
                 bool onLand = !map.IsWater(gs[i].x, gs[i].y);
                 Color col = KindColor(k);
                 // Negating y turns the world direction into screen space, where Z points upward.
-                Vector2 perp = new Vector2(dir.x, -dir.y);
+                Vector2 screenDir = new Vector2(dir.x, -dir.y);
                 if (k == GateKind.Porte)
                 {
-                    Vector2 side = new Vector2(perp.y, -perp.x);
+                    Vector2 side = new Vector2(screenDir.y, -screenDir.x);
                     Theme.Line(c - side * halfW, c + side * halfW, col, 4f);
                 }
-                Theme.Line(c, c + perp * 18f, col, 2f);
+                Theme.Line(c, c + screenDir * 18f, col, 2f);
                 if (onLand) Theme.Dot(c, 30f, new Color(1f, 0.1f, 0.1f, 0.55f), false);
                 Theme.Dot(c, i == selected ? 24f : 18f, i == selected ? Theme.Accent : col, true);
                 GUI.Label(new Rect(c.x - 15f, c.y - 10f, 30f, 20f), (i + 1).ToString(), Theme.MapNum);
@@ -554,15 +554,15 @@ namespace CircuitCreator
                         Rect uv = ViewUV;
                         // The texture point under the cursor is recorded before zooming, then the
                         // centre is shifted so that this point stays under the cursor.
-                        float wlx = uv.x + (m.x / mapRect.width) * uv.width;
-                        float wly = uv.y + ((mapRect.height - m.y) / mapRect.height) * uv.height;
+                        float cursorU = uv.x + (m.x / mapRect.width) * uv.width;
+                        float cursorV = uv.y + ((mapRect.height - m.y) / mapRect.height) * uv.height;
                         // Each wheel notch scales zoom by 1.25 or 0.8, kept between 1 and 64. For
                         // example, from 1, four notches in give 1.25^4 ≈ 2.44.
                         zoom = Mathf.Clamp(zoom * (e.delta.y > 0 ? 0.8f : 1.25f), 1f, 64f);
-                        float size2 = 1f / zoom;
+                        float newSize = 1f / zoom;
                         viewCenter = new Vector2(
-                            wlx - (m.x / mapRect.width - 0.5f) * size2,
-                            wly - ((mapRect.height - m.y) / mapRect.height - 0.5f) * size2);
+                            cursorU - (m.x / mapRect.width - 0.5f) * newSize,
+                            cursorV - ((mapRect.height - m.y) / mapRect.height - 0.5f) * newSize);
                         e.Use();
                     }
                     break;
@@ -573,14 +573,14 @@ namespace CircuitCreator
             // Legende
             Rect leg = new Rect(mapRect.x + 10f, mapRect.y + 10f, 300f, 28f);
             GUI.Box(leg, "", Theme.Hud);
-            float lx = leg.x + 14f;
-            Theme.Dot(new Vector2(lx, leg.y + 14f), 11f, Theme.Green, true); GUI.Label(new Rect(lx + 10f, leg.y + 4f, 60f, 20f), "Porte", Theme.MapLabel);
-            float lx2 = lx + 70f;
-            Theme.Dot(new Vector2(lx2, leg.y + 14f), 11f, Theme.Yellow, true); GUI.Label(new Rect(lx2 + 10f, leg.y + 4f, 60f, 20f), "Jaune", Theme.MapLabel);
-            float lx3 = lx2 + 70f;
-            Theme.Dot(new Vector2(lx3, leg.y + 14f), 11f, Theme.Red, true); GUI.Label(new Rect(lx3 + 10f, leg.y + 4f, 60f, 20f), "Rouge", Theme.MapLabel);
-            float lx4 = lx3 + 70f;
-            Theme.Dot(new Vector2(lx4, leg.y + 14f), 11f, Theme.Accent, true); GUI.Label(new Rect(lx4 + 10f, leg.y + 4f, 60f, 20f), "Toi", Theme.MapLabel);
+            float gateX = leg.x + 14f;
+            Theme.Dot(new Vector2(gateX, leg.y + 14f), 11f, Theme.Green, true); GUI.Label(new Rect(gateX + 10f, leg.y + 4f, 60f, 20f), "Porte", Theme.MapLabel);
+            float yellowX = gateX + 70f;
+            Theme.Dot(new Vector2(yellowX, leg.y + 14f), 11f, Theme.Yellow, true); GUI.Label(new Rect(yellowX + 10f, leg.y + 4f, 60f, 20f), "Jaune", Theme.MapLabel);
+            float redX = yellowX + 70f;
+            Theme.Dot(new Vector2(redX, leg.y + 14f), 11f, Theme.Red, true); GUI.Label(new Rect(redX + 10f, leg.y + 4f, 60f, 20f), "Rouge", Theme.MapLabel);
+            float boatX = redX + 70f;
+            Theme.Dot(new Vector2(boatX, leg.y + 14f), 11f, Theme.Accent, true); GUI.Label(new Rect(boatX + 10f, leg.y + 4f, 60f, 20f), "Toi", Theme.MapLabel);
         }
 
         // ====================================================================== Panneau

@@ -86,7 +86,7 @@ namespace CircuitCreator
                 GUILayout.BeginVertical();
                 GUILayout.Label(string.IsNullOrEmpty(f.name) ? "Salon sans nom" : f.name, Theme.H3);
                 GUILayout.Label((string.IsNullOrEmpty(f.place) ? "Au menu" : f.place) + "  ·  " + f.members + " / " + f.max + " joueurs"
-                    + (f.friend ? "  ·  ami" : "") + (!string.IsNullOrEmpty(f.version) && f.version != "1.1.0" ? "  ·  WAKE " + f.version : ""), Theme.MutedS);
+                    + (f.friend ? "  ·  ami" : "") + (!string.IsNullOrEmpty(f.version) && f.version != Plugin.VERSION ? "  ·  WAKE " + f.version : ""), Theme.MutedS);
                 GUILayout.EndVertical();
                 GUILayout.FlexibleSpace();
                 GUI.enabled = !Net.Busy && f.members < f.max;

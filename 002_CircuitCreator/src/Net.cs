@@ -258,7 +258,7 @@ namespace CircuitCreator
             }
             var id = new Steamworks.CSteamID(r.m_ulSteamIDLobby);
             Steamworks.SteamMatchmaking.SetLobbyData(id, "wake", "1");
-            Steamworks.SteamMatchmaking.SetLobbyData(id, "v", "1.1.0");
+            Steamworks.SteamMatchmaking.SetLobbyData(id, "v", Plugin.VERSION);
             Steamworks.SteamMatchmaking.SetLobbyData(id, "name", "Salon de " + Steamworks.SteamFriends.GetPersonaName());
             Steamworks.SteamMatchmaking.SetLobbyData(id, "place", "Au menu");
             Plugin.Log.LogInfo("Salon créé : " + id.m_SteamID);
@@ -276,12 +276,12 @@ namespace CircuitCreator
             Lobby = new Steamworks.CSteamID(e.m_ulSteamIDLobby);
             Error = null;
             Steamworks.SteamMatchmaking.SetLobbyMemberData(Lobby, "c", Settings.NetColor.Value.ToString());
-            Steamworks.SteamMatchmaking.SetLobbyMemberData(Lobby, "v", "1.1.0");
+            Steamworks.SteamMatchmaking.SetLobbyMemberData(Lobby, "v", Plugin.VERSION);
             RefreshMembers();
             string hv = Steamworks.SteamMatchmaking.GetLobbyData(Lobby, "v");
             // A different host version only sets a warning; joining still goes ahead.
-            if (!string.IsNullOrEmpty(hv) && hv != "1.1.0")
-                Error = "Attention : l'hôte utilise WAKE " + hv + " (toi 1.1.0). Mettez-vous à la même version.";
+            if (!string.IsNullOrEmpty(hv) && hv != Plugin.VERSION)
+                Error = "Attention : l'hôte utilise WAKE " + hv + " (toi " + Plugin.VERSION + "). Mettez-vous à la même version.";
             // A newcomer greets the host, which answers with its current setup (see MsgHello), so
             // a player joining mid-session goes to the same place.
             if (!IsHost) SendTo(Steamworks.SteamMatchmaking.GetLobbyOwner(Lobby), new byte[] { MsgHello }, 1, true);
@@ -409,7 +409,7 @@ namespace CircuitCreator
             {
                 Steamworks.SteamNetworking.SendP2PPacket(to, data, (uint)len,
                     reliable ? Steamworks.EP2PSend.k_EP2PSendReliable : Steamworks.EP2PSend.k_EP2PSendUnreliableNoDelay,
-                    reliable ? 1 : 0);
+                    reliable ? ChCtrl : ChState);
             }
             catch (Exception e) { Plugin.Log.LogWarning("Envoi : " + e.Message); }
         }
@@ -561,11 +561,11 @@ namespace CircuitCreator
             else
             {
                 // The lake is compared with the enum name; any other value launches Lotus Island.
-                var mode = s.lake == ActiveScene.GlenCanyon.ToString() ? ActiveScene.GlenCanyon : ActiveScene.LotusLake;
+                var lake = s.lake == ActiveScene.GlenCanyon.ToString() ? ActiveScene.GlenCanyon : ActiveScene.LotusLake;
                 LocationAndCourseAbstract.courseMode = CourseMode.FreeRide;
-                if (mode == ActiveScene.GlenCanyon) LocationAndCourseAbstract.glenFreeStartIndex = 0;
+                if (lake == ActiveScene.GlenCanyon) LocationAndCourseAbstract.glenFreeStartIndex = 0;
                 else LocationAndCourseAbstract.lotusFreeStartIndex = 0;
-                mp.LaunchScene(mode, circuit, false);
+                mp.LaunchScene(lake, circuit, false);
             }
         }
 
@@ -626,7 +626,7 @@ namespace CircuitCreator
             // +6 m to the right, and 5 / 2 = 2 rows back, so 24 m behind.
             float lateral = (slot % 2 == 0 ? -1f : 1f) * 6f;
             float recul = (slot / 2) * 12f;
-            gridPos = (Vector3)sp.position + side * lateral - fwd * recul;
+            gridPos = sp.position + side * lateral - fwd * recul;
             gridRot = Quaternion.LookRotation(fwd, Vector3.up);
             frozen = true;
             HoldOnGrid();
@@ -637,7 +637,6 @@ namespace CircuitCreator
         {
             var boat = CourseBuilder.PlayerBoat;
             if (boat == null) return;
-            var origin = CourseBuilder.OriginOffset;
             var t = boat.gameObjectBoat.transform;
             // Only x, z and rotation are forced; y is left to the water physics so the hull still
             // floats on the surface.

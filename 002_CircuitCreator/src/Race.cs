@@ -262,7 +262,7 @@ namespace CircuitCreator
                 /* grille au départ : 2 par ligne, à 7 m de part et d'autre
                    de l'axe, lignes espacées de 11 m, la première 4 m
                    derrière le départ */
-                int row = i / 2 + (i % 2 == 0 ? 0 : 0);
+                int row = i / 2;
                 float lat = (i % 2 == 0 ? -1f : 1f) * 7f;
                 float behind = 4f + row * 11f;
                 Vector2 pos = startPos + side * lat - startDir * behind;
@@ -592,7 +592,7 @@ namespace CircuitCreator
             list.Add(new Entry
             {
                 name = "Toi",
-                color = Multi ? Net.Colors[Mathf.Clamp(Settings.NetColor.Value, 0, 7)] : Theme.Accent,
+                color = Multi ? Net.Colors[Mathf.Clamp(Settings.NetColor.Value, 0, Net.Colors.Length - 1)] : Theme.Accent,
                 isPlayer = true,
                 finished = PlayerFinishTime >= 0f,
                 time = PlayerFinishTime,
